@@ -1,0 +1,760 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+using System.Windows.Media;
+using aimp_dotnet_sdk;
+
+[SecurityCritical]
+internal partial class Module1
+{
+	/// <summary>
+	/// FixedAddressValueType pins each of these statics at one address for its lifetime, so native
+	/// code may keep pointers to them.
+	/// </summary>
+	[FixedAddressValueType]
+	internal static int ShutdownInProgress;
+
+	[FixedAddressValueType]
+	internal static b.Progress StartupProgress;
+
+	[FixedAddressValueType]
+	internal static b.Progress UnloadProgress;
+
+	[FixedAddressValueType]
+	internal static int UnloadEventsRegistered;
+
+	[FixedAddressValueType]
+	internal static bool LoadFailed;
+
+	[FixedAddressValueType]
+	internal static b.Progress RegistrationProgress;
+
+	[FixedAddressValueType]
+	internal static b.Progress ShutdownProgress;
+
+	[FixedAddressValueType]
+	internal static int LockCount;
+
+	[FixedAddressValueType]
+	internal static unsafe void* ManagedInstanceHandle;
+
+	/// <summary>
+	/// The begin and end pointers are stored encoded with EncodePointer and must be run through
+	/// DecodePointer before use. The size counts slots, not bytes.
+	/// </summary>
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+	[FixedAddressValueType]
+	internal static ulong __exit_list_size_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+	[SuppressUnmanagedCodeSecurity]
+	[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	public unsafe static extern void* DecodePointer(void* _Ptr);
+
+	[DllImport("KERNEL32.dll", EntryPoint = "EncodePointer")]
+	[SuppressUnmanagedCodeSecurity]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	public unsafe static extern void* EncodePointer(void* _Ptr);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void delete(void* p0);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal unsafe static extern void* AllocateMemory(ulong p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void DeleteSized(void* p0, ulong p1);
+
+	[DllImport("USER32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageA", SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	internal unsafe static extern long SendMessageA(HWND__* p0, uint p1, ulong p2, long p3);
+
+	[DllImport("USER32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FindWindowA", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern HWND__* FindWindowA(sbyte* p0, sbyte* p1);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern void* _getFiberPtrId();
+
+	[SuppressUnmanagedCodeSecurity]
+	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_cexit", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	internal static extern void _cexit();
+
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "Sleep", SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	internal static extern void Sleep(uint p0);
+
+	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "abort", SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	internal static extern void abort();
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	internal unsafe static extern void __security_init_cookie();
+
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("VCRUNTIME140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+
+	/// <summary>
+	/// Touching a WPF type makes the runtime resolve the WPF assembly here, so a missing assembly
+	/// fails in this call. These values print as #FFEE0000.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal static void DotnetCorePresenceCheck()
+	{
+		Color color = Color.FromRgb(238, 0, 0);
+		Console.WriteLine(color.ToString());
+	}
+
+	/// <summary>
+	/// Allocates 32 bytes for the native plugin and passes them to mk. If mk throws, the finally
+	/// frees the block. A failed allocation returns null and there is nothing to free.
+	/// </summary>
+	[DebuggerStepThrough]
+	internal unsafe static IAIMPPlugin* CreateManagedPluginInstance()
+	{
+		Plugin* value = (Plugin*)AllocateMemory(32uL);
+		bool flag = false;
+		try
+		{
+			if (value != null)
+			{
+				Plugin* result = mk(value);
+				flag = true;
+				return (IAIMPPlugin*)result;
+			}
+			Plugin* result2 = null;
+			flag = true;
+			return (IAIMPPlugin*)result2;
+		}
+		finally
+		{
+			if (!flag)
+			{
+				delete(value);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Always returns a negative (failure) HRESULT and never writes *ppvObject, so no interface is
+	/// handed out through this object.
+	/// </summary>
+	internal unsafe static int QueryNativeObject(NativeRegion* self, _GUID* riid, void** ppvObject)
+	{
+		return -2147467263;
+	}
+
+	/// <summary>
+	/// The handle points at an 8-byte slot holding a GCHandle value as a long. The slot must have
+	/// been filled by AllocOptionsDialogFrameHandle first.
+	/// </summary>
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static NativeAnchor* BindOptionsDialogFrame(NativeAnchor* handle, aimp_dotnet_sdk.optionsDialog.IOptionsDialogFrame x)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Target = x;
+		return handle;
+	}
+
+	/// <summary>
+	/// Frees the GCHandle and zeroes the slot. Later Get/Set calls on this slot convert IntPtr.Zero
+	/// to a GCHandle, which throws InvalidOperationException. Call this once per Alloc.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void ReleaseOptionsDialogFrame(NativeAnchor* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Free();
+		*(long*)handle = 0L;
+	}
+
+	/// <summary>
+	/// Allocates a handle whose target is null and stores it in the slot. The same
+	/// Alloc/Set/Get/Release pattern is repeated below for the core, plugin, task and error message
+	/// slots.
+	/// </summary>
+	[DebuggerHidden]
+	[SecuritySafeCritical]
+	internal unsafe static NativeAnchor* AllocOptionsDialogFrameHandle(NativeAnchor* handle)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(long*)handle = (long)intPtr;
+		return handle;
+	}
+
+	internal unsafe static int QueryNativeHandler(NativeSlot* self, _GUID* riid, void** ppvObject)
+	{
+		return -2147467263;
+	}
+
+	internal unsafe static void OnPluginNotify(Plugin* self, int NotifyID, IUnknown* Data)
+	{
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static AimpCore GetAimpCoreFromHandle(NativeTicket* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		return (AimpCore)gCHandle.Target;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static NativeTicket* SetAimpCoreOnHandle(NativeTicket* handle, AimpCore x)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Target = x;
+		return handle;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void ReleaseAimpCoreHandle(NativeTicket* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Free();
+		*(long*)handle = 0L;
+	}
+
+	[DebuggerHidden]
+	[SecuritySafeCritical]
+	internal unsafe static NativeTicket* AllocAimpCoreHandle(NativeTicket* handle)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(long*)handle = (long)intPtr;
+		return handle;
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static IPlugin GetPluginFromHandle(NativeCookie* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		return (IPlugin)gCHandle.Target;
+	}
+
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static NativeCookie* SetPluginOnHandle(NativeCookie* handle, IPlugin x)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Target = x;
+		return handle;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void ReleasePluginHandle(NativeCookie* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Free();
+		*(long*)handle = 0L;
+	}
+
+	[SecuritySafeCritical]
+	[DebuggerHidden]
+	internal unsafe static NativeCookie* AllocPluginHandle(NativeCookie* handle)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(long*)handle = (long)intPtr;
+		return handle;
+	}
+
+	internal unsafe static int QueryNativeCallback(NativeTuple* self, _GUID* riid, void** ppvObject)
+	{
+		return -2147467263;
+	}
+
+	internal unsafe static int QueryNativeFactory(NativeSpan* self, _GUID* riid, void** ppvObject)
+	{
+		return -2147467263;
+	}
+
+	internal unsafe static int QueryNativeService(NativeCell* self, _GUID* riid, void** ppvObject)
+	{
+		return -2147467263;
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static aimp_dotnet_sdk.optionsDialog.IOptionsDialogFrame GetOptionsDialogFrame(NativeAnchor* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		return (aimp_dotnet_sdk.optionsDialog.IOptionsDialogFrame)gCHandle.Target;
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static aimp_dotnet_sdk.threading.ITask GetTaskFromHandle(NativeMarker* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		return (aimp_dotnet_sdk.threading.ITask)gCHandle.Target;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static NativeMarker* SetTaskOnHandle(NativeMarker* handle, aimp_dotnet_sdk.threading.ITask x)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Target = x;
+		return handle;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void ReleaseTaskHandle(NativeMarker* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Free();
+		*(long*)handle = 0L;
+	}
+
+	[DebuggerHidden]
+	[SecuritySafeCritical]
+	internal unsafe static NativeMarker* AllocTaskHandle(NativeMarker* handle)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(long*)handle = (long)intPtr;
+		return handle;
+	}
+
+	internal unsafe static int QueryNativeCommand(NativeFrame* self, _GUID* riid, void** ppvObject)
+	{
+		return -2147467263;
+	}
+
+	internal static void ThrowNestedLoadException(Exception innerException, Exception nestedException)
+	{
+		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+	}
+
+	internal static void ThrowLoadException(string errorMessage)
+	{
+		throw new b.ModuleLoadException(errorMessage);
+	}
+
+	internal static void ThrowLoadExceptionWithInner(string errorMessage, Exception innerException)
+	{
+		throw new b.ModuleLoadException(errorMessage, innerException);
+	}
+
+	internal static void RegisterUnloadHandler(EventHandler handler)
+	{
+		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+	}
+
+	/// <summary>
+	/// Managed code is refused while the native entry reason is 0 or 1. Any other value allows it.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool __scrt_is_safe_for_managed_code()
+	{
+		switch (__scrt_native_dllmain_reason)
+		{
+		default:
+			return true;
+		case 0u:
+		case 1u:
+			return false;
+		}
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static int KeepCookieAlive(void* cookie)
+	{
+		GC.KeepAlive(int.MaxValue);
+		return 0;
+	}
+
+	[SecuritySafeCritical]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool CanRunNativeStartup()
+	{
+		// Either branch allows startup. The second one also requires the native startup state to
+		// be uninitialized, which ExitNativeRuntime restores after _cexit.
+		return (oz() && !kr) || (pa() && !kx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsModuleLoaded()
+	{
+		return kp;
+	}
+
+	internal static void ResetUnloadEventsRegistered()
+	{
+		UnloadEventsRegistered = 0;
+	}
+
+	internal static void ResetShutdownInProgress()
+	{
+		ShutdownInProgress = 0;
+	}
+
+	internal static void ResetLoadFailed()
+	{
+		LoadFailed = false;
+	}
+
+	internal static void ResetRegistrationProgress()
+	{
+		RegistrationProgress = b.Progress.NotStarted;
+	}
+
+	internal static void ResetStartupProgress()
+	{
+		StartupProgress = b.Progress.NotStarted;
+	}
+
+	internal static void ResetShutdownProgress()
+	{
+		ShutdownProgress = b.Progress.NotStarted;
+	}
+
+	internal static void ResetUnloadProgress()
+	{
+		UnloadProgress = b.Progress.NotStarted;
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* self)
+	{
+		SetErrorMessage((NativeToken*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		pd();
+	}
+
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static void RegisterUnloadEvents(b.LanguageSupport* self)
+	{
+		SetErrorMessage((NativeToken*)self, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterUnloadHandler(OnProcessExit);
+	}
+
+	[SecurityCritical]
+	internal static void RunAppExitCallback()
+	{
+		_app_exit_callback();
+	}
+
+	/// <summary>
+	/// _exit_callback runs before any flag is cleared. _cexit and the state reset happen only when
+	/// ku is set, so a second call skips them. Always returns 0.
+	/// </summary>
+	[SecurityCritical]
+	internal unsafe static int ExitNativeRuntime(void* cookie)
+	{
+		_exit_callback();
+		kr = false;
+		if (ku)
+		{
+			_cexit();
+			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
+			ku = false;
+		}
+		kx = false;
+		return 0;
+	}
+
+	/// <summary>
+	/// Runs its body at most once: it requires registration, and only the first caller swaps
+	/// ShutdownInProgress from 0 to 1.
+	/// </summary>
+	[PrePrepareMethod]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	internal static void OnProcessExit(object A_0, EventArgs A_1)
+	{
+		if (UnloadEventsRegistered == 0 || Interlocked.Exchange(ref ShutdownInProgress, 1) != 0)
+		{
+			return;
+		}
+		// The decrement is read before the callback so that only the call that takes ks to zero
+		// runs pu. The app exit callback runs either way.
+		bool flag = Interlocked.Decrement(ref ks) == 0;
+		RunAppExitCallback();
+		if (flag)
+		{
+			pu();
+		}
+	}
+
+	/// <summary>
+	/// Undoes the ks increment from LoadNativeModule. A failure here is rethrown as a nested load
+	/// exception that carries the original error. That throw also replaces the ordinary load
+	/// exception the caller would raise next.
+	/// </summary>
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static void HandleLoadCleanupFailure(b.LanguageSupport* self, Exception innerException)
+	{
+		try
+		{
+			bool flag = Interlocked.Decrement(ref ks) == 0;
+			RunAppExitCallback();
+			if (flag)
+			{
+				pu();
+			}
+		}
+		catch (Exception ex)
+		{
+			Exception nestedException = ex;
+			ThrowNestedLoadException(innerException, nestedException);
+		}
+	}
+
+	[SecurityCritical]
+	internal unsafe static b.LanguageSupport* AllocModuleContextHandle(b.LanguageSupport* self)
+	{
+		AllocErrorMessageHandle((NativeToken*)self);
+		return self;
+	}
+
+	[SecurityCritical]
+	internal unsafe static void ReleaseModuleContextHandle(b.LanguageSupport* self)
+	{
+		ReleaseErrorMessage((NativeToken*)self);
+	}
+
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void LoadNativeModule(b.LanguageSupport* self)
+	{
+		bool flag = false;
+		try
+		{
+			// The message is stored before pr runs so that a failure reports it. The catch reads
+			// whatever text is in the slot at that moment.
+			SetErrorMessage((NativeToken*)self, "The C++ module failed to load.\n");
+			try
+			{
+			}
+			finally
+			{
+				Interlocked.Increment(ref ks);
+				flag = true;
+			}
+			pr(self);
+		}
+		catch (Exception ex)
+		{
+			Exception innerException = ex;
+			if (flag)
+			{
+				HandleLoadCleanupFailure(self, innerException);
+			}
+			ThrowLoadExceptionWithInner(GetErrorMessage((NativeToken*)self), innerException);
+		}
+	}
+
+	[SecuritySafeCritical]
+	internal unsafe static string GetErrorMessage(NativeToken* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		return (string)gCHandle.Target;
+	}
+
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static NativeToken* SetErrorMessage(NativeToken* handle, string x)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Target = x;
+		return handle;
+	}
+
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static void ReleaseErrorMessage(NativeToken* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(long*)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Free();
+		*(long*)handle = 0L;
+	}
+
+	[DebuggerHidden]
+	[SecuritySafeCritical]
+	internal unsafe static NativeToken* AllocErrorMessageHandle(NativeToken* handle)
+	{
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(long*)handle = (long)intPtr;
+		return handle;
+	}
+
+	/// <summary>
+	/// Returns the GCHandle boxed as a ValueType, or null while no handle is stored.
+	/// </summary>
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static ValueType GetManagedInstance()
+	{
+		if (ManagedInstanceHandle != null)
+		{
+			IntPtr intPtr = new IntPtr(ManagedInstanceHandle);
+			return (ValueType)GCHandle.FromIntPtr(intPtr);
+		}
+		return null;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void SetManagedInstance(object value)
+	{
+		ManagedInstanceHandle = null;
+		qg(value);
+	}
+
+	[DebuggerHidden]
+	[SecurityCritical]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool HasManagedInstance()
+	{
+		return qh() != null;
+	}
+
+	/// <summary>
+	/// The first acquire, when no instance exists, creates one and restarts the count at 0, so that
+	/// call leaves LockCount at 1.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal static void AcquireLockCount()
+	{
+		if (!HasManagedInstance())
+		{
+			SetManagedInstance(new object());
+			LockCount = 0;
+		}
+		LockCount++;
+	}
+
+	/// <summary>
+	/// qi runs only when the count returns to exactly 0. Each TryAcquireLock must be matched by one
+	/// ReleaseLock.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal static void DecrementLockCount()
+	{
+		LockCount--;
+		if (LockCount == 0)
+		{
+			qi();
+		}
+	}
+
+	[DebuggerHidden]
+	[return: MarshalAs(UnmanagedType.U1)]
+	[SecurityCritical]
+	internal static bool TryAcquireLock()
+	{
+		AcquireLockCount();
+		return HasManagedInstance();
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal static void ReleaseLock()
+	{
+		DecrementLockCount();
+	}
+
+	/// <summary>
+	/// 256 bytes hold 32 eight-byte function pointers, so the size is 32. Begin equals end, so the
+	/// list starts empty. Returns 0 when the lock is not obtained.
+	/// </summary>
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static int _initatexit_m()
+	{
+		bool flag = true;
+		int result = 0;
+		if (TryAcquireLock() == flag)
+		{
+			IntPtr intPtr = Marshal.AllocHGlobal(256);
+			lj = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			ln = lj;
+			lm = 32uL;
+			result = 1;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Unlike _initatexit_m, this returns 1 even when the lock is not obtained and the list is left
+	/// unset.
+	/// </summary>
+	[DebuggerHidden]
+	[SecurityCritical]
+	internal unsafe static int _initatexit_app_domain()
+	{
+		if (TryAcquireLock() == true)
+		{
+			IntPtr intPtr = Marshal.AllocHGlobal(256);
+			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitend_app_domain = __onexitbegin_app_domain;
+			__exit_list_size_app_domain = 32uL;
+		}
+		return 1;
+	}
+
+	[DebuggerHidden]
+	internal static ModuleHandle GetThisModuleHandle()
+	{
+		return typeof(b.ThisModule).Module.ModuleHandle;
+	}
+
+	/// <summary>
+	/// The pointer value is cast to int and resolved as a metadata token of the module that holds
+	/// b.ThisModule.
+	/// </summary>
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
+	{
+		ModuleHandle moduleHandle = GetThisModuleHandle();
+		RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)(IntPtr)methodToken);
+		IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
+		return (delegate*<void*>)functionPointer.ToPointer();
+	}
+}

@@ -55,6 +55,53 @@ internal partial class Module1
 	[FixedAddressValueType]
 	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
 
+	/// <summary>
+	/// The process exit list, set by _initatexit_m and stored like the app-domain list: lj is its
+	/// begin, ln its end and lm its size.
+	/// </summary>
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* lj;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* ln;
+
+	[FixedAddressValueType]
+	internal static ulong lm;
+
+	/// <summary>
+	/// kr: the per-process part is started. kx: this module started the native part. ku: the native
+	/// C runtime is in use, so _cexit runs at exit. kp: the module is loaded. ks counts live loads.
+	/// </summary>
+	[FixedAddressValueType]
+	internal static bool kr;
+
+	[FixedAddressValueType]
+	internal static bool kx;
+
+	[FixedAddressValueType]
+	internal static bool ku;
+
+	[FixedAddressValueType]
+	internal static bool kp;
+
+	[FixedAddressValueType]
+	internal static int ks;
+
+	/// <summary>
+	/// uint.MaxValue while no native entry is under way, so managed code is safe.
+	/// </summary>
+	[FixedAddressValueType]
+	internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
+
+	[FixedAddressValueType]
+	internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+	internal enum __scrt_native_startup_state
+	{
+		uninitialized,
+		initialized
+	}
+
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -67,52 +114,48 @@ internal partial class Module1
 	[SecurityCritical]
 	public unsafe static extern void* EncodePointer(void* _Ptr);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void delete(void* p0);
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	internal unsafe static extern void* AllocateMemory(ulong p0);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void DeleteSized(void* p0, ulong p1);
 
 	[DllImport("USER32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageA", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe static extern long SendMessageA(HWND__* p0, uint p1, ulong p2, long p3);
 
 	[DllImport("USER32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FindWindowA", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern HWND__* FindWindowA(sbyte* p0, sbyte* p1);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void* _getFiberPtrId();
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_cexit", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void _cexit();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "Sleep", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint p0);
 
 	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "abort", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void abort();
 
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[MethodImpl(MethodImplOptions.PreserveSig)]
 	internal unsafe static extern void __security_init_cookie();
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[DllImport("VCRUNTIME140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
@@ -216,6 +259,35 @@ internal partial class Module1
 
 	internal unsafe static void OnPluginNotify(Plugin* self, int NotifyID, IUnknown* Data)
 	{
+	}
+
+	/// <summary>
+	/// The plugin keeps the managed plugin's slot at byte 16 and the core's slot at byte 24, after
+	/// a 16-byte header.
+	/// </summary>
+	[SecurityCritical]
+	internal unsafe static Plugin* mk(Plugin* self)
+	{
+		AllocPluginHandle((NativeCookie*)((byte*)self + 16));
+		AllocAimpCoreHandle((NativeTicket*)((byte*)self + 24));
+		return self;
+	}
+
+	[SecurityCritical]
+	internal unsafe static int OnPluginInitialize(Plugin* self, IAIMPCore* core)
+	{
+		SetAimpCoreOnHandle((NativeTicket*)((byte*)self + 24), new AimpCore(core));
+		return 0;
+	}
+
+	[SecurityCritical]
+	internal unsafe static int OnPluginFinalize(Plugin* self)
+	{
+		NativeTicket* coreHandle = (NativeTicket*)((byte*)self + 24);
+		GetAimpCoreFromHandle(coreHandle)?.Dispose();
+		ReleaseAimpCoreHandle(coreHandle);
+		ReleasePluginHandle((NativeCookie*)((byte*)self + 16));
+		return 0;
 	}
 
 	[SecuritySafeCritical]
@@ -409,6 +481,24 @@ internal partial class Module1
 		return (oz() && !kr) || (pa() && !kx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
 	}
 
+	/// <summary>
+	/// The module has a per-process part, its process exit list.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool oz()
+	{
+		return true;
+	}
+
+	/// <summary>
+	/// The module has a native part, its C runtime.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool pa()
+	{
+		return true;
+	}
+
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsModuleLoaded()
 	{
@@ -457,6 +547,26 @@ internal partial class Module1
 		pd();
 	}
 
+	[SecurityCritical]
+	internal static void pd()
+	{
+		if (!CanRunNativeStartup())
+		{
+			return;
+		}
+		if (oz() && !kr)
+		{
+			_initatexit_m();
+			kr = true;
+		}
+		if (pa() && !kx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+		{
+			__scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
+			ku = true;
+			kx = true;
+		}
+	}
+
 	[DebuggerHidden]
 	[SecurityCritical]
 	internal unsafe static void RegisterUnloadEvents(b.LanguageSupport* self)
@@ -469,6 +579,54 @@ internal partial class Module1
 	internal static void RunAppExitCallback()
 	{
 		_app_exit_callback();
+	}
+
+	[SecurityCritical]
+	internal unsafe static void _app_exit_callback()
+	{
+		RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
+	}
+
+	[SecurityCritical]
+	internal unsafe static void _exit_callback()
+	{
+		RunExitList(ref lj, ref ln, ref lm);
+	}
+
+	/// <summary>
+	/// Calls the entries of a set list from the last to the first, skipping null ones, then frees
+	/// the list and releases the lock its _initatexit_* took. An unset list is left alone.
+	/// </summary>
+	[SecurityCritical]
+	internal unsafe static void RunExitList(ref delegate*<void>* begin, ref delegate*<void>* end, ref ulong size)
+	{
+		if (begin == null)
+		{
+			return;
+		}
+		delegate*<void>* first = (delegate*<void>*)DecodePointer(begin);
+		delegate*<void>* last = (delegate*<void>*)DecodePointer(end);
+		while (--last >= first)
+		{
+			delegate*<void> entry = (delegate*<void>)DecodePointer(*last);
+			if (entry != null)
+			{
+				entry();
+			}
+		}
+		Marshal.FreeHGlobal((IntPtr)first);
+		begin = null;
+		end = null;
+		size = 0uL;
+		ReleaseLock();
+	}
+
+	[SecurityCritical]
+	internal unsafe static void pu()
+	{
+		ShutdownProgress = b.Progress.Started;
+		ExitNativeRuntime(null);
+		ShutdownProgress = b.Progress.Finished;
 	}
 
 	/// <summary>
@@ -550,6 +708,45 @@ internal partial class Module1
 	internal unsafe static void ReleaseModuleContextHandle(b.LanguageSupport* self)
 	{
 		ReleaseErrorMessage((NativeToken*)self);
+	}
+
+	/// <summary>
+	/// The module's start, run on its first touch.
+	/// </summary>
+	[SecuritySafeCritical]
+	unsafe static Module1()
+	{
+		b.LanguageSupport languageSupport;
+		AllocModuleContextHandle(&languageSupport);
+		try
+		{
+			LoadNativeModule(&languageSupport);
+		}
+		finally
+		{
+			ReleaseModuleContextHandle(&languageSupport);
+		}
+	}
+
+	[SecurityCritical]
+	internal unsafe static void pr(b.LanguageSupport* self)
+	{
+		ResetUnloadEventsRegistered();
+		ResetShutdownInProgress();
+		ResetLoadFailed();
+		ResetRegistrationProgress();
+		ResetStartupProgress();
+		ResetShutdownProgress();
+		ResetUnloadProgress();
+		_initatexit_app_domain();
+		StartupProgress = b.Progress.Started;
+		InitializeDefaultAppDomain(self);
+		StartupProgress = b.Progress.Finished;
+		RegistrationProgress = b.Progress.Started;
+		RegisterUnloadEvents(self);
+		UnloadEventsRegistered = 1;
+		RegistrationProgress = b.Progress.Finished;
+		kp = true;
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -650,6 +847,39 @@ internal partial class Module1
 	internal static bool HasManagedInstance()
 	{
 		return qh() != null;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void qg(object value)
+	{
+		if (ManagedInstanceHandle == null)
+		{
+			ManagedInstanceHandle = ((IntPtr)GCHandle.Alloc(value)).ToPointer();
+			return;
+		}
+		GCHandle gCHandle = (GCHandle)new IntPtr(ManagedInstanceHandle);
+		gCHandle.Target = value;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal static object qh()
+	{
+		ValueType managedInstance = GetManagedInstance();
+		if (managedInstance == null)
+		{
+			return null;
+		}
+		return ((GCHandle)managedInstance).Target;
+	}
+
+	[SecurityCritical]
+	[DebuggerHidden]
+	internal unsafe static void qi()
+	{
+		((GCHandle)new IntPtr(ManagedInstanceHandle)).Free();
+		ManagedInstanceHandle = null;
 	}
 
 	/// <summary>

@@ -71,3 +71,15 @@ public unsafe struct IAIMPString
 internal unsafe struct IAIMPStream
 {
 }
+
+[NativeCppClass]
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal unsafe struct IAIMPPlugin
+{
+}
+
+[NativeCppClass]
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal unsafe struct IAIMPCore
+{
+}

@@ -88,6 +88,18 @@ internal unsafe struct NativeMarker
 {
 }
 
+[NativeCppClass]
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+internal unsafe struct HWND__
+{
+}
+
+[NativeCppClass]
+[StructLayout(LayoutKind.Sequential, Size = 16)]
+internal unsafe struct _EXCEPTION_POINTERS
+{
+}
+
 namespace b
 {
     [NativeCppClass]

@@ -56,36 +56,35 @@ internal partial class Module1
 	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
 
 	/// <summary>
-	/// The process exit list, set by _initatexit_m and stored like the app-domain list: lj is its
-	/// begin, ln its end and lm its size.
+	/// The process exit list, set by _initatexit_m and stored like the app-domain list.
 	/// </summary>
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* lj;
+	internal static unsafe delegate*<void>* __onexitbegin_m;
 
 	[FixedAddressValueType]
-	internal static unsafe delegate*<void>* ln;
+	internal static unsafe delegate*<void>* __onexitend_m;
 
 	[FixedAddressValueType]
-	internal static ulong lm;
+	internal static ulong __exit_list_size_m;
 
 	/// <summary>
-	/// kr: the per-process part is started. kx: this module started the native part. ku: the native
-	/// C runtime is in use, so _cexit runs at exit. kp: the module is loaded. ks counts live loads.
+	/// NativeInitialized: this module started the native part. NativeRuntimeStarted: the native C
+	/// runtime is in use, so _cexit runs at exit. LoadCount counts live loads.
 	/// </summary>
 	[FixedAddressValueType]
-	internal static bool kr;
+	internal static bool PerProcessInitialized;
 
 	[FixedAddressValueType]
-	internal static bool kx;
+	internal static bool NativeInitialized;
 
 	[FixedAddressValueType]
-	internal static bool ku;
+	internal static bool NativeRuntimeStarted;
 
 	[FixedAddressValueType]
-	internal static bool kp;
+	internal static bool ModuleLoaded;
 
 	[FixedAddressValueType]
-	internal static int ks;
+	internal static int LoadCount;
 
 	/// <summary>
 	/// uint.MaxValue while no native entry is under way, so managed code is safe.
@@ -172,8 +171,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Allocates 32 bytes for the native plugin and passes them to mk. If mk throws, the finally
-	/// frees the block. A failed allocation returns null and there is nothing to free.
+	/// Allocates 32 bytes for the native plugin and passes them to ConstructPlugin. If that throws,
+	/// the finally frees the block. A failed allocation returns null and there is nothing to free.
 	/// </summary>
 	[DebuggerStepThrough]
 	internal unsafe static IAIMPPlugin* CreateManagedPluginInstance()
@@ -184,7 +183,7 @@ internal partial class Module1
 		{
 			if (value != null)
 			{
-				Plugin* result = mk(value);
+				Plugin* result = ConstructPlugin(value);
 				flag = true;
 				return (IAIMPPlugin*)result;
 			}
@@ -266,7 +265,7 @@ internal partial class Module1
 	/// a 16-byte header.
 	/// </summary>
 	[SecurityCritical]
-	internal unsafe static Plugin* mk(Plugin* self)
+	internal unsafe static Plugin* ConstructPlugin(Plugin* self)
 	{
 		AllocPluginHandle((NativeCookie*)((byte*)self + 16));
 		AllocAimpCoreHandle((NativeTicket*)((byte*)self + 24));
@@ -478,14 +477,14 @@ internal partial class Module1
 	{
 		// Either branch allows startup. The second one also requires the native startup state to
 		// be uninitialized, which ExitNativeRuntime restores after _cexit.
-		return (oz() && !kr) || (pa() && !kx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+		return (HasPerProcess() && !PerProcessInitialized) || (HasNative() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
 	}
 
 	/// <summary>
 	/// The module has a per-process part, its process exit list.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool oz()
+	internal static bool HasPerProcess()
 	{
 		return true;
 	}
@@ -494,7 +493,7 @@ internal partial class Module1
 	/// The module has a native part, its C runtime.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool pa()
+	internal static bool HasNative()
 	{
 		return true;
 	}
@@ -502,7 +501,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsModuleLoaded()
 	{
-		return kp;
+		return ModuleLoaded;
 	}
 
 	internal static void ResetUnloadEventsRegistered()
@@ -544,26 +543,26 @@ internal partial class Module1
 	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* self)
 	{
 		SetErrorMessage((NativeToken*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		pd();
+		RunNativeStartup();
 	}
 
 	[SecurityCritical]
-	internal static void pd()
+	internal static void RunNativeStartup()
 	{
 		if (!CanRunNativeStartup())
 		{
 			return;
 		}
-		if (oz() && !kr)
+		if (HasPerProcess() && !PerProcessInitialized)
 		{
 			_initatexit_m();
-			kr = true;
+			PerProcessInitialized = true;
 		}
-		if (pa() && !kx && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+		if (HasNative() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
 		{
 			__scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-			ku = true;
-			kx = true;
+			NativeRuntimeStarted = true;
+			NativeInitialized = true;
 		}
 	}
 
@@ -590,7 +589,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void _exit_callback()
 	{
-		RunExitList(ref lj, ref ln, ref lm);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size_m);
 	}
 
 	/// <summary>
@@ -622,7 +621,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void pu()
+	internal unsafe static void RunShutdown()
 	{
 		ShutdownProgress = b.Progress.Started;
 		ExitNativeRuntime(null);
@@ -631,20 +630,20 @@ internal partial class Module1
 
 	/// <summary>
 	/// _exit_callback runs before any flag is cleared. _cexit and the state reset happen only when
-	/// ku is set, so a second call skips them. Always returns 0.
+	/// NativeRuntimeStarted is set, so a second call skips them. Always returns 0.
 	/// </summary>
 	[SecurityCritical]
 	internal unsafe static int ExitNativeRuntime(void* cookie)
 	{
 		_exit_callback();
-		kr = false;
-		if (ku)
+		PerProcessInitialized = false;
+		if (NativeRuntimeStarted)
 		{
 			_cexit();
 			__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-			ku = false;
+			NativeRuntimeStarted = false;
 		}
-		kx = false;
+		NativeInitialized = false;
 		return 0;
 	}
 
@@ -661,19 +660,19 @@ internal partial class Module1
 		{
 			return;
 		}
-		// The decrement is read before the callback so that only the call that takes ks to zero
-		// runs pu. The app exit callback runs either way.
-		bool flag = Interlocked.Decrement(ref ks) == 0;
+		// The decrement is read before the callback so that only the call that takes LoadCount to
+		// zero runs RunShutdown. The app exit callback runs either way.
+		bool flag = Interlocked.Decrement(ref LoadCount) == 0;
 		RunAppExitCallback();
 		if (flag)
 		{
-			pu();
+			RunShutdown();
 		}
 	}
 
 	/// <summary>
-	/// Undoes the ks increment from LoadNativeModule. A failure here is rethrown as a nested load
-	/// exception that carries the original error. That throw also replaces the ordinary load
+	/// Undoes the LoadCount increment from LoadNativeModule. A failure here is rethrown as a nested
+	/// load exception that carries the original error. That throw also replaces the ordinary load
 	/// exception the caller would raise next.
 	/// </summary>
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -683,11 +682,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref ks) == 0;
+			bool flag = Interlocked.Decrement(ref LoadCount) == 0;
 			RunAppExitCallback();
 			if (flag)
 			{
-				pu();
+				RunShutdown();
 			}
 		}
 		catch (Exception ex)
@@ -729,7 +728,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void pr(b.LanguageSupport* self)
+	internal unsafe static void InitializeModule(b.LanguageSupport* self)
 	{
 		ResetUnloadEventsRegistered();
 		ResetShutdownInProgress();
@@ -746,7 +745,7 @@ internal partial class Module1
 		RegisterUnloadEvents(self);
 		UnloadEventsRegistered = 1;
 		RegistrationProgress = b.Progress.Finished;
-		kp = true;
+		ModuleLoaded = true;
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -757,18 +756,18 @@ internal partial class Module1
 		bool flag = false;
 		try
 		{
-			// The message is stored before pr runs so that a failure reports it. The catch reads
-			// whatever text is in the slot at that moment.
+			// The message is stored before InitializeModule runs so that a failure reports it. The
+			// catch reads whatever text is in the slot at that moment.
 			SetErrorMessage((NativeToken*)self, "The C++ module failed to load.\n");
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref ks);
+				Interlocked.Increment(ref LoadCount);
 				flag = true;
 			}
-			pr(self);
+			InitializeModule(self);
 		}
 		catch (Exception ex)
 		{
@@ -838,7 +837,7 @@ internal partial class Module1
 	internal unsafe static void SetManagedInstance(object value)
 	{
 		ManagedInstanceHandle = null;
-		qg(value);
+		StoreManagedInstance(value);
 	}
 
 	[DebuggerHidden]
@@ -846,12 +845,12 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasManagedInstance()
 	{
-		return qh() != null;
+		return GetManagedInstanceTarget() != null;
 	}
 
 	[SecurityCritical]
 	[DebuggerHidden]
-	internal unsafe static void qg(object value)
+	internal unsafe static void StoreManagedInstance(object value)
 	{
 		if (ManagedInstanceHandle == null)
 		{
@@ -864,7 +863,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerHidden]
-	internal static object qh()
+	internal static object GetManagedInstanceTarget()
 	{
 		ValueType managedInstance = GetManagedInstance();
 		if (managedInstance == null)
@@ -876,7 +875,7 @@ internal partial class Module1
 
 	[SecurityCritical]
 	[DebuggerHidden]
-	internal unsafe static void qi()
+	internal unsafe static void FreeManagedInstance()
 	{
 		((GCHandle)new IntPtr(ManagedInstanceHandle)).Free();
 		ManagedInstanceHandle = null;
@@ -899,8 +898,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// qi runs only when the count returns to exactly 0. Each TryAcquireLock must be matched by one
-	/// ReleaseLock.
+	/// FreeManagedInstance runs only when the count returns to exactly 0. Each TryAcquireLock must be
+	/// matched by one ReleaseLock.
 	/// </summary>
 	[SecurityCritical]
 	[DebuggerHidden]
@@ -909,7 +908,7 @@ internal partial class Module1
 		LockCount--;
 		if (LockCount == 0)
 		{
-			qi();
+			FreeManagedInstance();
 		}
 	}
 
@@ -942,9 +941,9 @@ internal partial class Module1
 		if (TryAcquireLock() == flag)
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			lj = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-			ln = lj;
-			lm = 32uL;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32uL;
 			result = 1;
 		}
 		return result;

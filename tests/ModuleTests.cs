@@ -30,10 +30,10 @@ public unsafe class ModuleTests
 	{
 		Assert.True(Module1.IsModuleLoaded());
 		Assert.False(Module1.CanRunNativeStartup());
-		Assert.True(Module1.lj != null);
+		Assert.True(Module1.__onexitbegin_m != null);
 		Assert.True(Module1.__onexitbegin_app_domain != null);
 		Assert.Equal(2, Module1.LockCount);
-		Assert.Equal(1, Module1.ks);
+		Assert.Equal(1, Module1.LoadCount);
 	}
 
 	[Fact]
@@ -49,21 +49,21 @@ public unsafe class ModuleTests
 		Append(ref Module1.__onexitend_app_domain, &AppFirst);
 		Append(ref Module1.__onexitend_app_domain, null);
 		Append(ref Module1.__onexitend_app_domain, &AppLast);
-		Append(ref Module1.ln, &ProcessFirst);
-		Append(ref Module1.ln, &ProcessLast);
+		Append(ref Module1.__onexitend_m, &ProcessFirst);
+		Append(ref Module1.__onexitend_m, &ProcessLast);
 
 		Module1.OnProcessExit(null, EventArgs.Empty);
 		Assert.Equal(new[] { "app last", "app first", "process last", "process first" }, calls);
-		Assert.Equal(0, Module1.ks);
+		Assert.Equal(0, Module1.LoadCount);
 		Assert.Equal(0, Module1.LockCount);
 		Assert.False(Module1.HasManagedInstance());
-		Assert.True(Module1.lj == null && Module1.ln == null && Module1.lm == 0);
+		Assert.True(Module1.__onexitbegin_m == null && Module1.__onexitend_m == null && Module1.__exit_list_size_m == 0);
 		Assert.True(Module1.__onexitbegin_app_domain == null && Module1.__exit_list_size_app_domain == 0);
 		Assert.True(Module1.CanRunNativeStartup());
 
 		Module1.OnProcessExit(null, EventArgs.Empty);
 		Assert.Equal(4, calls.Count);
-		Assert.Equal(0, Module1.ks);
+		Assert.Equal(0, Module1.LoadCount);
 
 		b.LanguageSupport languageSupport;
 		Module1.AllocModuleContextHandle(&languageSupport);

@@ -116,24 +116,24 @@ internal partial class Module1
 	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "free", SetLastError = true)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void delete(void* p0);
+	internal unsafe static extern void delete(void* block);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "malloc", SetLastError = true)]
 	[MethodImpl(MethodImplOptions.PreserveSig)]
-	internal unsafe static extern void* AllocateMemory(ulong p0);
+	internal unsafe static extern void* AllocateMemory(ulong size);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void DeleteSized(void* p0, ulong p1);
+	internal unsafe static extern void DeleteSized(void* block, ulong size);
 
 	[DllImport("USER32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageA", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern long SendMessageA(HWND__* p0, uint p1, ulong p2, long p3);
+	internal unsafe static extern long SendMessageA(HWND__* hWnd, uint Msg, ulong wParam, long lParam);
 
 	[DllImport("USER32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "FindWindowA", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern HWND__* FindWindowA(sbyte* p0, sbyte* p1);
+	internal unsafe static extern HWND__* FindWindowA(sbyte* lpClassName, sbyte* lpWindowName);
 
 	[MethodImpl(MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
@@ -145,7 +145,7 @@ internal partial class Module1
 
 	[DllImport("KERNEL32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "Sleep", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern void Sleep(uint p0);
+	internal static extern void Sleep(uint dwMilliseconds);
 
 	[DllImport("ucrtbase.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "abort", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
@@ -157,7 +157,7 @@ internal partial class Module1
 
 	[DllImport("VCRUNTIME140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
+	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* pExceptionPointers);
 
 	/// <summary>
 	/// Touching a WPF type makes the runtime resolve the WPF assembly here, so a missing assembly
@@ -177,25 +177,24 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static IAIMPPlugin* CreateManagedPluginInstance()
 	{
-		Plugin* value = (Plugin*)AllocateMemory(32uL);
-		bool flag = false;
+		Plugin* plugin = (Plugin*)AllocateMemory(32uL);
+		bool constructed = false;
 		try
 		{
-			if (value != null)
+			if (plugin != null)
 			{
-				Plugin* result = ConstructPlugin(value);
-				flag = true;
+				Plugin* result = ConstructPlugin(plugin);
+				constructed = true;
 				return (IAIMPPlugin*)result;
 			}
-			Plugin* result2 = null;
-			flag = true;
-			return (IAIMPPlugin*)result2;
+			constructed = true;
+			return null;
 		}
 		finally
 		{
-			if (!flag)
+			if (!constructed)
 			{
-				delete(value);
+				delete(plugin);
 			}
 		}
 	}
@@ -654,7 +653,7 @@ internal partial class Module1
 	[PrePrepareMethod]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
-	internal static void OnProcessExit(object A_0, EventArgs A_1)
+	internal static void OnProcessExit(object sender, EventArgs e)
 	{
 		if (UnloadEventsRegistered == 0 || Interlocked.Exchange(ref ShutdownInProgress, 1) != 0)
 		{
@@ -662,9 +661,9 @@ internal partial class Module1
 		}
 		// The decrement is read before the callback so that only the call that takes LoadCount to
 		// zero runs RunShutdown. The app exit callback runs either way.
-		bool flag = Interlocked.Decrement(ref LoadCount) == 0;
+		bool lastLoad = Interlocked.Decrement(ref LoadCount) == 0;
 		RunAppExitCallback();
-		if (flag)
+		if (lastLoad)
 		{
 			RunShutdown();
 		}
@@ -682,16 +681,15 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref LoadCount) == 0;
+			bool lastLoad = Interlocked.Decrement(ref LoadCount) == 0;
 			RunAppExitCallback();
-			if (flag)
+			if (lastLoad)
 			{
 				RunShutdown();
 			}
 		}
-		catch (Exception ex)
+		catch (Exception nestedException)
 		{
-			Exception nestedException = ex;
 			ThrowNestedLoadException(innerException, nestedException);
 		}
 	}
@@ -753,7 +751,7 @@ internal partial class Module1
 	[DebuggerHidden]
 	internal unsafe static void LoadNativeModule(b.LanguageSupport* self)
 	{
-		bool flag = false;
+		bool loadCounted = false;
 		try
 		{
 			// The message is stored before InitializeModule runs so that a failure reports it. The
@@ -765,14 +763,13 @@ internal partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref LoadCount);
-				flag = true;
+				loadCounted = true;
 			}
 			InitializeModule(self);
 		}
-		catch (Exception ex)
+		catch (Exception innerException)
 		{
-			Exception innerException = ex;
-			if (flag)
+			if (loadCounted)
 			{
 				HandleLoadCleanupFailure(self, innerException);
 			}
@@ -826,8 +823,7 @@ internal partial class Module1
 	{
 		if (ManagedInstanceHandle != null)
 		{
-			IntPtr intPtr = new IntPtr(ManagedInstanceHandle);
-			return (ValueType)GCHandle.FromIntPtr(intPtr);
+			return GCHandle.FromIntPtr(new IntPtr(ManagedInstanceHandle));
 		}
 		return null;
 	}
@@ -936,12 +932,10 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (TryAcquireLock() == flag)
+		if (TryAcquireLock())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size_m = 32uL;
 			result = 1;
@@ -957,10 +951,9 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		if (TryAcquireLock() == true)
+		if (TryAcquireLock())
 		{
-			IntPtr intPtr = Marshal.AllocHGlobal(256);
-			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32uL;
 		}

@@ -19,10 +19,10 @@ internal partial class Module1
 	internal static int ShutdownInProgress;
 
 	[FixedAddressValueType]
-	internal static b.Progress StartupProgress;
+	internal static CrtImplementationDetails.Progress StartupProgress;
 
 	[FixedAddressValueType]
-	internal static b.Progress UnloadProgress;
+	internal static CrtImplementationDetails.Progress UnloadProgress;
 
 	[FixedAddressValueType]
 	internal static int UnloadEventsRegistered;
@@ -31,10 +31,10 @@ internal partial class Module1
 	internal static bool LoadFailed;
 
 	[FixedAddressValueType]
-	internal static b.Progress RegistrationProgress;
+	internal static CrtImplementationDetails.Progress RegistrationProgress;
 
 	[FixedAddressValueType]
-	internal static b.Progress ShutdownProgress;
+	internal static CrtImplementationDetails.Progress ShutdownProgress;
 
 	[FixedAddressValueType]
 	internal static int LockCount;
@@ -429,22 +429,22 @@ internal partial class Module1
 
 	internal static void ThrowNestedLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowLoadException(string errorMessage)
 	{
-		throw new b.ModuleLoadException(errorMessage);
+		throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowLoadExceptionWithInner(string errorMessage, Exception innerException)
 	{
-		throw new b.ModuleLoadException(errorMessage, innerException);
+		throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterUnloadHandler(EventHandler handler)
 	{
-		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	/// <summary>
@@ -520,26 +520,26 @@ internal partial class Module1
 
 	internal static void ResetRegistrationProgress()
 	{
-		RegistrationProgress = b.Progress.NotStarted;
+		RegistrationProgress = CrtImplementationDetails.Progress.NotStarted;
 	}
 
 	internal static void ResetStartupProgress()
 	{
-		StartupProgress = b.Progress.NotStarted;
+		StartupProgress = CrtImplementationDetails.Progress.NotStarted;
 	}
 
 	internal static void ResetShutdownProgress()
 	{
-		ShutdownProgress = b.Progress.NotStarted;
+		ShutdownProgress = CrtImplementationDetails.Progress.NotStarted;
 	}
 
 	internal static void ResetUnloadProgress()
 	{
-		UnloadProgress = b.Progress.NotStarted;
+		UnloadProgress = CrtImplementationDetails.Progress.NotStarted;
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* self)
+	internal unsafe static void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* self)
 	{
 		SetErrorMessage((NativeToken*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		RunNativeStartup();
@@ -567,7 +567,7 @@ internal partial class Module1
 
 	[DebuggerHidden]
 	[SecurityCritical]
-	internal unsafe static void RegisterUnloadEvents(b.LanguageSupport* self)
+	internal unsafe static void RegisterUnloadEvents(CrtImplementationDetails.LanguageSupport* self)
 	{
 		SetErrorMessage((NativeToken*)self, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterUnloadHandler(OnProcessExit);
@@ -622,9 +622,9 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void RunShutdown()
 	{
-		ShutdownProgress = b.Progress.Started;
+		ShutdownProgress = CrtImplementationDetails.Progress.Started;
 		ExitNativeRuntime(null);
-		ShutdownProgress = b.Progress.Finished;
+		ShutdownProgress = CrtImplementationDetails.Progress.Finished;
 	}
 
 	/// <summary>
@@ -677,7 +677,7 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[DebuggerHidden]
 	[SecurityCritical]
-	internal unsafe static void HandleLoadCleanupFailure(b.LanguageSupport* self, Exception innerException)
+	internal unsafe static void HandleLoadCleanupFailure(CrtImplementationDetails.LanguageSupport* self, Exception innerException)
 	{
 		try
 		{
@@ -695,14 +695,14 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static b.LanguageSupport* AllocModuleContextHandle(b.LanguageSupport* self)
+	internal unsafe static CrtImplementationDetails.LanguageSupport* AllocModuleContextHandle(CrtImplementationDetails.LanguageSupport* self)
 	{
 		AllocErrorMessageHandle((NativeToken*)self);
 		return self;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void ReleaseModuleContextHandle(b.LanguageSupport* self)
+	internal unsafe static void ReleaseModuleContextHandle(CrtImplementationDetails.LanguageSupport* self)
 	{
 		ReleaseErrorMessage((NativeToken*)self);
 	}
@@ -713,7 +713,7 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	unsafe static Module1()
 	{
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		AllocModuleContextHandle(&languageSupport);
 		try
 		{
@@ -726,7 +726,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void InitializeModule(b.LanguageSupport* self)
+	internal unsafe static void InitializeModule(CrtImplementationDetails.LanguageSupport* self)
 	{
 		ResetUnloadEventsRegistered();
 		ResetShutdownInProgress();
@@ -736,20 +736,20 @@ internal partial class Module1
 		ResetShutdownProgress();
 		ResetUnloadProgress();
 		_initatexit_app_domain();
-		StartupProgress = b.Progress.Started;
+		StartupProgress = CrtImplementationDetails.Progress.Started;
 		InitializeDefaultAppDomain(self);
-		StartupProgress = b.Progress.Finished;
-		RegistrationProgress = b.Progress.Started;
+		StartupProgress = CrtImplementationDetails.Progress.Finished;
+		RegistrationProgress = CrtImplementationDetails.Progress.Started;
 		RegisterUnloadEvents(self);
 		UnloadEventsRegistered = 1;
-		RegistrationProgress = b.Progress.Finished;
+		RegistrationProgress = CrtImplementationDetails.Progress.Finished;
 		ModuleLoaded = true;
 	}
 
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	[SecurityCritical]
 	[DebuggerHidden]
-	internal unsafe static void LoadNativeModule(b.LanguageSupport* self)
+	internal unsafe static void LoadNativeModule(CrtImplementationDetails.LanguageSupport* self)
 	{
 		bool loadCounted = false;
 		try
@@ -963,12 +963,12 @@ internal partial class Module1
 	[DebuggerHidden]
 	internal static ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	/// <summary>
 	/// The pointer value is cast to int and resolved as a metadata token of the module that holds
-	/// b.ThisModule.
+	/// CrtImplementationDetails.ThisModule.
 	/// </summary>
 	[SecurityCritical]
 	[DebuggerHidden]

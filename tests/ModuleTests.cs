@@ -65,7 +65,7 @@ public unsafe class ModuleTests
 		Assert.Equal(4, calls.Count);
 		Assert.Equal(0, Module1.LoadCount);
 
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		Module1.AllocModuleContextHandle(&languageSupport);
 		try
 		{

@@ -100,7 +100,7 @@ internal unsafe struct _EXCEPTION_POINTERS
 {
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     [NativeCppClass]
     [StructLayout(LayoutKind.Sequential, Size = 8)]

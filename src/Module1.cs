@@ -177,7 +177,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static IAIMPPlugin* CreateManagedPluginInstance()
 	{
-		Plugin* plugin = (Plugin*)AllocateMemory(32uL);
+		Plugin* plugin = (Plugin*)AllocateMemory((ulong)sizeof(Plugin));
 		bool constructed = false;
 		try
 		{
